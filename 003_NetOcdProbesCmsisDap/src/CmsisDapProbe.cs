@@ -333,12 +333,13 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
         // The buffers are sized exactly from the item mix, so they must stay in step with the
         // sizes worked out in TransferAsync.
         var request = new byte[3 + items.Sum(static item => 1 + (item.IsRead ? 0 : sizeof(uint)))];
-        var written = CmsisDapCodec.EncodeTransfer(request, items);
+        var written = CmsisDapCodec.EncodeTransfers(request, items);
         var response = new byte[3 + items.Count(static item => item.IsRead) * sizeof(uint)];
         var responseLength = await _transport
             .ExchangeAsync(request.AsMemory(0, written), response, cancellationToken)
             .ConfigureAwait(false);
-        return CmsisDapCodec.DecodeTransfer(response.AsSpan(0, responseLength), items);
+        return CmsisDapCodec.DecodeTransfers(
+            response.AsSpan(0, responseLength), items.Length, items.Count(static item => item.IsRead));
     }
 
     public async Task<uint[]> ReadApBlockAsync(
@@ -362,23 +363,19 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
         }
         var values = new List<uint>(count);
         var remaining = count;
-        // Passes the running word offset so the decoder knows where each chunk sits in the whole
-        // read.
-        ushort sequenceOffset = 0;
         while (remaining > 0)
         {
             var chunk = Math.Min(remaining, maximumCount);
             var request = new byte[11];
-            var requestLength = CmsisDapCodec.EncodeTransferReadApBlock(request, address, chunk);
+            var requestLength = CmsisDapCodec.EncodeTransferBlockReadAp(request, address, (ushort)chunk);
             // The reply holds a 7-byte header plus 4 bytes per word.
             var response = new byte[7 + chunk * sizeof(uint)];
             var responseLength = await _transport
                 .ExchangeAsync(request.AsMemory(0, requestLength), response, cancellationToken)
                 .ConfigureAwait(false);
-            values.AddRange(CmsisDapCodec.DecodeTransferReadApBlock(
-                response.AsSpan(0, responseLength), chunk, sequenceOffset));
+            values.AddRange(CmsisDapCodec.DecodeTransferBlockRead(
+                response.AsSpan(0, responseLength), (ushort)chunk));
             remaining -= chunk;
-            sequenceOffset += (ushort)chunk;
         }
         return values.ToArray();
     }
@@ -404,21 +401,14 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
         {
             var chunk = Math.Min(remaining.Length, maximumCount);
             var request = new byte[8 + chunk * sizeof(uint)];
-            var requestLength = CmsisDapCodec.EncodeTransferWriteApBlock(
+            var requestLength = CmsisDapCodec.EncodeTransferBlockWriteAp(
                 request, address, remaining.Span.Slice(0, chunk));
             var response = new byte[4];
             var responseLength = await _transport
                 .ExchangeAsync(request.AsMemory(0, requestLength), response, cancellationToken)
                 .ConfigureAwait(false);
-            var count = CmsisDapCodec.DecodeTransferWriteApBlock(
-                response.AsSpan(0, responseLength), out var ack);
-            // A partial count counts as failure, so the probe never moves past words that were not
-            // written.
-            if (ack != CmsisDapTransferAck.Ok || count != chunk)
-            {
-                throw new CmsisDapException($"A DAP AP block write returned {ack} after {count} words.");
-            }
-            remaining = remaining.Slice(count);
+            CmsisDapCodec.DecodeTransferBlockWrite(response.AsSpan(0, responseLength), (ushort)chunk);
+            remaining = remaining.Slice(chunk);
         }
     }
 

@@ -48,7 +48,7 @@ public sealed class CortexMCore
         // Priority order is lockup, then sleep, then halt, then running, so a locked-up core with
         // the halt bit set reports Lockup.
         var state = (dhcsr & StatusLockup) != 0 ? CortexMExecutionState.Lockup
-            : (dhcsr & StatusSleep) != 0 ? CortexMExecutionState.Sleep
+            : (dhcsr & StatusSleep) != 0 ? CortexMExecutionState.Sleeping
             : (dhcsr & StatusHalt) != 0 ? CortexMExecutionState.Halted
             : CortexMExecutionState.Running;
         return new CortexMStatus(state, dhcsr);

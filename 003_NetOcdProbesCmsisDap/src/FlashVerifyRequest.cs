@@ -5,4 +5,4 @@ namespace NetOcd.Probes.CmsisDap;
 /// </summary>
 /// <param name="Address">The address into flash memory, in Target Address Space.</param>
 /// <param name="Data">The data to be verified.</param>
-public sealed record FlashVerifyRequest(uint Address, byte[] Data);
+public sealed record FlashVerifyRequest(uint Address, ReadOnlyMemory<byte> Data);
