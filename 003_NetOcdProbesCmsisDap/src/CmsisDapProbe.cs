@@ -357,9 +357,9 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
             _ => throw new CmsisDapException(
                 $"A DAP block read requires at least 9 bytes; probe supports {PacketSize}.")
         };
-        if (count is < 1 or > 255)
+        if (count is < 1 or > ushort.MaxValue)
         {
-            throw new ArgumentOutOfRangeException(nameof(count), count, "Block count must be 1-255.");
+            throw new ArgumentOutOfRangeException(nameof(count), count, "Block count must be 1-65535.");
         }
         var values = new List<uint>(count);
         var remaining = count;
