@@ -45,7 +45,8 @@ public static class DebugFrequency
             return false;
         }
 
-        var hz = mantissa * scale;
+        // A mantissa already above uint.MaxValue is not scaled, so the product cannot overflow decimal.
+        var hz = mantissa > uint.MaxValue ? mantissa : mantissa * scale;
         // Zero, negative and values above uint.MaxValue are rejected, so the cast below cannot
         // overflow.
         if (hz <= 0m || hz > uint.MaxValue)

@@ -29,6 +29,7 @@ public class DebugFrequencyTests
     [InlineData("2,5m")]
     [InlineData("4294967296")]
     [InlineData("1kHzHz")]
+    [InlineData("100000000000000000000000000m")]
     public void TryParse_rejects_empty_nonpositive_fractional_and_oversized(string? text)
     {
         Assert.False(DebugFrequency.TryParse(text, out var hz));
