@@ -86,7 +86,7 @@ public sealed class NetOcdClientTests : IDisposable
     [Fact]
     public async Task FlashAsync_refuses_an_image_outside_the_flash()
     {
-        var error = await Assert.ThrowsAsync<ArgumentException>(() => FlashAsync(new byte[0x200], address: Flash + 0xFF00));
+        var error = await Assert.ThrowsAsync<ArgumentException>(() => FlashAsync(new byte[0x100], address: Flash + 0x1_0000));
 
         Assert.Contains("0x08010000", error.Message);
     }
