@@ -1,3 +1,5 @@
+using NetOcd.Api;
+
 namespace Alrero.Offline.Host.Core;
 
 /// <summary>

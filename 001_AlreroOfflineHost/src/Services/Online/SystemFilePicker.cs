@@ -1,0 +1,60 @@
+using System.Diagnostics;
+using System.Text;
+
+namespace Alrero.Offline.Host.Services.Online;
+
+/// <summary>
+/// The platform's open-file dialog for *.hex, opened in the folder last used: the Windows Forms
+/// dialog through PowerShell on Windows, zenity on Linux. Elsewhere, or where the dialog cannot
+/// start, it throws.
+/// </summary>
+public sealed class SystemFilePicker(FilePickerDirectoryStore store)
+{
+    private const string WindowsScript = """
+        [Console]::OutputEncoding = [Text.Encoding]::UTF8
+        Add-Type -AssemblyName System.Windows.Forms
+        $dialog = New-Object System.Windows.Forms.OpenFileDialog
+        $dialog.Title = '选择 HEX 固件'
+        $dialog.Filter = 'HEX 文件 (*.hex)|*.hex'
+        if ($env:ALRERO_PICKER_DIRECTORY) { $dialog.InitialDirectory = $env:ALRERO_PICKER_DIRECTORY }
+        if ($dialog.ShowDialog() -eq [System.Windows.Forms.DialogResult]::OK) { [Console]::Out.Write($dialog.FileName) }
+        """;
+
+    /// <summary>The chosen path, or null when the dialog was cancelled.</summary>
+    public async Task<string?> SelectHexFileAsync(CancellationToken token)
+    {
+        string? directory = store.Read();
+        ProcessStartInfo start;
+        if (OperatingSystem.IsWindows())
+        {
+            start = new ProcessStartInfo("powershell.exe") { ArgumentList = { "-NoProfile", "-STA", "-Command", WindowsScript } };
+            start.Environment["ALRERO_PICKER_DIRECTORY"] = directory ?? "";
+        }
+        else if (OperatingSystem.IsLinux())
+        {
+            start = new ProcessStartInfo("zenity")
+            {
+                ArgumentList = { "--file-selection", "--title=选择 HEX 固件", "--file-filter=HEX 文件 (*.hex) | *.hex *.HEX" },
+            };
+            if (directory is not null)
+                start.ArgumentList.Add("--filename=" + Path.TrimEndingDirectorySeparator(directory) + "/");
+        }
+        else
+        {
+            throw new PlatformNotSupportedException("当前系统没有可用的文件选择对话框，请直接填写固件路径。");
+        }
+
+        start.UseShellExecute = false;
+        start.RedirectStandardOutput = true;
+        start.StandardOutputEncoding = Encoding.UTF8;
+        using Process process = Process.Start(start)
+            ?? throw new InvalidOperationException("无法打开文件选择对话框。");
+        string output = await process.StandardOutput.ReadToEndAsync(token);
+        await process.WaitForExitAsync(token);
+        string path = output.Trim();
+        if (process.ExitCode != 0 || path.Length == 0)
+            return null;
+        store.Write(Path.GetDirectoryName(path)!);
+        return path;
+    }
+}
