@@ -1,19 +1,32 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Alrero.Offline.Host.Services.Online;
+using Alrero.Offline.Host.Usb;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Alrero.Offline.Tests;
 
-/// <summary>The real Program with a temporary content root (and so a temporary device library).</summary>
+/// <summary>
+/// The real Program with a temporary content root, whose device library holds the stand-in pack.
+/// </summary>
 public sealed class HostFactory : WebApplicationFactory<Program>
 {
     public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
+    public static readonly string StandInPack = Path.Combine(Repo, "stubs", "out", "StandIn.DemoMCU_DFP.1.0.0.pack");
+
+    public HostFactory()
+    {
+        Directory.CreateDirectory(Library);
+        File.Copy(StandInPack, Path.Combine(Library, Path.GetFileName(StandInPack)));
+    }
 
     public string ContentRoot { get; } = Directory.CreateTempSubdirectory("alrero-host-").FullName;
 
-    public string Library => Directory.CreateDirectory(Path.Combine(ContentRoot, ".local", "device-library")).FullName;
+    public string Library => Path.Combine(ContentRoot, ".local", "device-library");
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
         => builder.UseContentRoot(ContentRoot).UseWebRoot(Path.Combine(Repo, "001_AlreroOfflineHost", "wwwroot"));
@@ -29,6 +42,7 @@ public sealed class HostFactory : WebApplicationFactory<Program>
         => File.Exists(Path.Combine(dir, "Alrero.Offline.sln")) ? dir : FindRepo(Path.GetDirectoryName(dir)!);
 }
 
+[Collection("StandIn")]
 public sealed class HostEndpointTests : IClassFixture<HostFactory>
 {
     private readonly HostFactory _factory;
@@ -79,5 +93,136 @@ public sealed class HostEndpointTests : IClassFixture<HostFactory>
         // These machines have no zenity (nor any other platform dialog).
         HttpResponseMessage response = await _client.PostAsync("/api/online/files/select", null);
         Assert.Equal(HttpStatusCode.NotImplemented, response.StatusCode);
+    }
+
+    [Fact]
+    public async Task Probes_ReleaseTheOfflineProgrammerAndLeaveOutV1()
+    {
+        var transport = _factory.Services.GetRequiredService<LibUsbAlreroTransport>();
+        await transport.ConnectAsync();
+
+        ProbeView[] probes = (await _client.GetFromJsonAsync<ProbeView[]>("/api/online/probes"))!;
+        Assert.False(transport.IsConnected);
+        Assert.Equal("CMSIS-DAP v2 (bulk)", Assert.Single(probes).Transport);
+    }
+
+    [Fact]
+    public async Task Packs_ListTheLibrarysPackWithItsTargets()
+    {
+        PackView pack = Assert.Single((await _client.GetFromJsonAsync<PackView[]>("/api/online/packs"))!);
+        Assert.Equal(("StandIn.DemoMCU_DFP", "StandIn.DemoMCU_DFP.1.0.0.pack"), (pack.DisplayName, pack.FileName));
+        Assert.Equal(["DEMO-M0A", "DEMO-M0B"], pack.Targets);
+    }
+
+    [Fact]
+    public async Task FlashJob_ReportsItsResultOverTheEventStream_AndResumesAfterLastEventId()
+    {
+        HttpResponseMessage created = await _client.PostAsJsonAsync("/api/online/jobs/flash", await RequestAsync("DEMO-M0A"));
+        Assert.Equal(HttpStatusCode.Accepted, created.StatusCode);
+        string id = (await created.Content.ReadFromJsonAsync<FlashJobSnapshot>())!.Id;
+
+        List<(long Id, string Kind, JsonElement Data)> events = await EventsAsync(id, lastEventId: null);
+        Assert.Equal(Enumerable.Range(0, events.Count).Select(i => (long)i), events.Select(item => item.Id));
+        Assert.Contains(events, item => item.Kind == "progress");
+        JsonElement result = events.Single(item => item.Kind == "result").Data;
+        Assert.Equal(Firmware.Length, result.GetProperty("verifiedBytes").GetInt64());
+        Assert.Equal("succeeded", events[^1].Data.GetProperty("status").GetString());
+
+        // Last-Event-ID names the last event received: the stream resumes right after it.
+        Assert.Equal(events[^2..].Select(item => item.Id), (await EventsAsync(id, events[^3].Id)).Select(item => item.Id));
+    }
+
+    [Fact]
+    public async Task AutomaticJob_FlashesEachAttachedBoardUntilCancelled()
+    {
+        IDisposable detached = Bench.Set("target-detached");
+        HttpResponseMessage created = await _client.PostAsJsonAsync("/api/online/jobs/auto", await RequestAsync("DEMO-M0B"));
+        string id = (await created.Content.ReadFromJsonAsync<FlashJobSnapshot>())!.Id;
+        Assert.Equal(id, (await _client.GetFromJsonAsync<FlashJobSnapshot>("/api/online/jobs/active"))!.Id);
+        // A second job while one is active is a conflict.
+        HttpResponseMessage second = await _client.PostAsJsonAsync("/api/online/jobs/flash", await RequestAsync("DEMO-M0A"));
+        Assert.Equal(HttpStatusCode.Conflict, second.StatusCode);
+
+        detached.Dispose();
+        await WaitForAsync(id, job => job.BoardsFlashed == 1 && job.Status == "waiting-removal");
+        detached = Bench.Set("target-detached");
+        await WaitForAsync(id, job => job.Status == "waiting-target");
+        detached.Dispose();
+        await WaitForAsync(id, job => job.BoardsFlashed == 2);
+
+        Assert.Equal(HttpStatusCode.OK, (await _client.PostAsync($"/api/online/jobs/{id}/cancel", null)).StatusCode);
+        FlashJobSnapshot cancelled = await WaitForAsync(id, job => job.FinishedAt is not null);
+        Assert.Equal(("cancelled", null), (cancelled.Status, cancelled.Error));
+        // Idle again: no active job.
+        Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync("/api/online/jobs/active")).StatusCode);
+    }
+
+    [Theory]
+    [InlineData("DEMO-M9", "找不到目标芯片")]
+    [InlineData("DEMO-M0A", "同时存在于多个 Pack")]
+    public async Task FlashJob_WithAnUnknownOrAmbiguousTarget_IsAConflict(string target, string message)
+    {
+        // A copy of the stand-in pack renamed to another vendor: a second family with the same devices.
+        string other = Path.Combine(_factory.Library, "Other.DemoMCU_DFP.1.0.0.pack");
+        File.Copy(HostFactory.StandInPack, other);
+        try
+        {
+            using (ZipArchive zip = ZipFile.Open(other, ZipArchiveMode.Update))
+            {
+                ZipArchiveEntry pdsc = zip.Entries.Single(entry => entry.FullName.EndsWith(".pdsc"));
+                string text;
+                using (var reader = new StreamReader(pdsc.Open()))
+                    text = reader.ReadToEnd().Replace("<vendor>StandIn<", "<vendor>Other<");
+                pdsc.Delete();
+                using var writer = new StreamWriter(zip.CreateEntry(pdsc.FullName).Open());
+                writer.Write(text);
+            }
+            HttpResponseMessage response = await _client.PostAsJsonAsync("/api/online/jobs/flash", await RequestAsync(target));
+            Assert.Equal(HttpStatusCode.Conflict, response.StatusCode);
+            Assert.Contains(message, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
+        }
+        finally
+        {
+            File.Delete(other);
+        }
+    }
+
+    private static readonly byte[] Firmware = Enumerable.Range(0, 1536).Select(i => (byte)(i * 7)).ToArray();
+
+    private async Task<FlashRequest> RequestAsync(string target)
+    {
+        string firmwarePath = Path.Combine(_factory.ContentRoot, "firmware.hex");
+        File.WriteAllBytes(firmwarePath, TestHex.Write((0x0800_0000u, Firmware)));
+        ProbeView probe = (await _client.GetFromJsonAsync<ProbeView[]>("/api/online/probes"))!.Single();
+        return new FlashRequest
+        {
+            ProbeUid = probe.UniqueId, Target = target, FirmwarePath = firmwarePath, Frequency = "4MHz",
+            EraseMode = "sector", Verify = true, ResetAfterFlash = true,
+        };
+    }
+
+    /// <summary>The job's event stream, read to its end (the job's end).</summary>
+    private async Task<List<(long Id, string Kind, JsonElement Data)>> EventsAsync(string id, long? lastEventId)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"/api/online/jobs/{id}/events");
+        if (lastEventId is not null)
+            request.Headers.Add("Last-Event-ID", lastEventId.ToString());
+        string body = await (await _client.SendAsync(request)).Content.ReadAsStringAsync();
+        return body.Split("\n\n", StringSplitOptions.RemoveEmptyEntries)
+            .Select(block => block.Split('\n').Select(line => line.Split(": ", 2)).ToDictionary(pair => pair[0], pair => pair[1]))
+            .Select(fields => (long.Parse(fields["id"]), fields["event"], JsonSerializer.Deserialize<JsonElement>(fields["data"])))
+            .ToList();
+    }
+
+    private async Task<FlashJobSnapshot> WaitForAsync(string id, Func<FlashJobSnapshot, bool> condition)
+    {
+        for (int attempt = 0; ; attempt++)
+        {
+            FlashJobSnapshot job = (await _client.GetFromJsonAsync<FlashJobSnapshot>($"/api/online/jobs/{id}"))!;
+            if (condition(job))
+                return job;
+            Assert.True(attempt < 300, $"job {id} stuck in {job.Status}: {job.Error}");
+            await Task.Delay(100);
+        }
     }
 }
