@@ -140,6 +140,7 @@ public sealed class FlashJob : IProgress<FlashProgress>
             }
             catch (Exception) when (!_cancellation.IsCancellationRequested)
             {
+                // No answer: no board on the probe, which is what the removal poll waits for.
             }
             if ((status is not null) == attached)
                 return status;
