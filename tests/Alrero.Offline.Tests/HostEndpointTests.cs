@@ -15,13 +15,10 @@ namespace Alrero.Offline.Tests;
 /// </summary>
 public sealed class HostFactory : WebApplicationFactory<Program>
 {
-    public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
-    public static readonly string StandInPack = Path.Combine(Repo, "stubs", "out", "StandIn.DemoMCU_DFP.1.0.0.pack");
-
     public HostFactory()
     {
         Directory.CreateDirectory(Library);
-        File.Copy(StandInPack, Path.Combine(Library, Path.GetFileName(StandInPack)));
+        File.Copy(StandIn.PackPath, Path.Combine(Library, Path.GetFileName(StandIn.PackPath)));
     }
 
     public string ContentRoot { get; } = Directory.CreateTempSubdirectory("alrero-host-").FullName;
@@ -29,7 +26,8 @@ public sealed class HostFactory : WebApplicationFactory<Program>
     public string Library => Path.Combine(ContentRoot, ".local", "device-library");
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
-        => builder.UseContentRoot(ContentRoot).UseWebRoot(Path.Combine(Repo, "001_AlreroOfflineHost", "wwwroot"));
+        => builder.UseContentRoot(ContentRoot)
+            .UseWebRoot(Path.GetFullPath(Path.Combine(StandIn.PackPath, "../../../001_AlreroOfflineHost/wwwroot")));
 
     protected override void Dispose(bool disposing)
     {
@@ -37,9 +35,6 @@ public sealed class HostFactory : WebApplicationFactory<Program>
         if (Directory.Exists(ContentRoot))
             Directory.Delete(ContentRoot, recursive: true);
     }
-
-    private static string FindRepo(string dir)
-        => File.Exists(Path.Combine(dir, "Alrero.Offline.sln")) ? dir : FindRepo(Path.GetDirectoryName(dir)!);
 }
 
 [Collection("StandIn")]
@@ -135,26 +130,34 @@ public sealed class HostEndpointTests : IClassFixture<HostFactory>
     [Fact]
     public async Task AutomaticJob_FlashesEachAttachedBoardUntilCancelled()
     {
-        IDisposable detached = Bench.Set("target-detached");
-        HttpResponseMessage created = await _client.PostAsJsonAsync("/api/online/jobs/auto", await RequestAsync("DEMO-M0B"));
-        string id = (await created.Content.ReadFromJsonAsync<FlashJobSnapshot>())!.Id;
-        Assert.Equal(id, (await _client.GetFromJsonAsync<FlashJobSnapshot>("/api/online/jobs/active"))!.Id);
-        // A second job while one is active is a conflict.
-        HttpResponseMessage second = await _client.PostAsJsonAsync("/api/online/jobs/flash", await RequestAsync("DEMO-M0A"));
-        Assert.Equal(HttpStatusCode.Conflict, second.StatusCode);
+        StandIn.Bench(StandIn.TargetDetached, present: true);
+        try
+        {
+            HttpResponseMessage created = await _client.PostAsJsonAsync("/api/online/jobs/auto", await RequestAsync("DEMO-M0B"));
+            string id = (await created.Content.ReadFromJsonAsync<FlashJobSnapshot>())!.Id;
+            Assert.Equal(id, (await _client.GetFromJsonAsync<FlashJobSnapshot>("/api/online/jobs/active"))!.Id);
+            // A second job while one is active is a conflict.
+            HttpResponseMessage second = await _client.PostAsJsonAsync("/api/online/jobs/flash", await RequestAsync("DEMO-M0A"));
+            Assert.Equal(HttpStatusCode.Conflict, second.StatusCode);
+            Assert.Contains("已有烧录任务正在运行", await second.Content.ReadAsStringAsync());
 
-        detached.Dispose();
-        await WaitForAsync(id, job => job.BoardsFlashed == 1 && job.Status == "waiting-removal");
-        detached = Bench.Set("target-detached");
-        await WaitForAsync(id, job => job.Status == "waiting-target");
-        detached.Dispose();
-        await WaitForAsync(id, job => job.BoardsFlashed == 2);
+            StandIn.Bench(StandIn.TargetDetached, present: false);
+            await WaitForAsync(id, job => job.BoardsFlashed == 1 && job.Status == "waiting-removal");
+            StandIn.Bench(StandIn.TargetDetached, present: true);
+            await WaitForAsync(id, job => job.Status == "waiting-target");
+            StandIn.Bench(StandIn.TargetDetached, present: false);
+            await WaitForAsync(id, job => job.BoardsFlashed == 2);
 
-        Assert.Equal(HttpStatusCode.OK, (await _client.PostAsync($"/api/online/jobs/{id}/cancel", null)).StatusCode);
-        FlashJobSnapshot cancelled = await WaitForAsync(id, job => job.FinishedAt is not null);
-        Assert.Equal(("cancelled", null), (cancelled.Status, cancelled.Error));
-        // Idle again: no active job.
-        Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync("/api/online/jobs/active")).StatusCode);
+            Assert.Equal(HttpStatusCode.OK, (await _client.PostAsync($"/api/online/jobs/{id}/cancel", null)).StatusCode);
+            FlashJobSnapshot cancelled = await WaitForAsync(id, job => job.FinishedAt is not null);
+            Assert.Equal(("cancelled", null), (cancelled.Status, cancelled.Error));
+            // Idle again: no active job.
+            Assert.Equal(HttpStatusCode.NoContent, (await _client.GetAsync("/api/online/jobs/active")).StatusCode);
+        }
+        finally
+        {
+            StandIn.Bench(StandIn.TargetDetached, present: false);
+        }
     }
 
     [Theory]
@@ -164,7 +167,7 @@ public sealed class HostEndpointTests : IClassFixture<HostFactory>
     {
         // A copy of the stand-in pack renamed to another vendor: a second family with the same devices.
         string other = Path.Combine(_factory.Library, "Other.DemoMCU_DFP.1.0.0.pack");
-        File.Copy(HostFactory.StandInPack, other);
+        File.Copy(StandIn.PackPath, other);
         try
         {
             using (ZipArchive zip = ZipFile.Open(other, ZipArchiveMode.Update))
@@ -192,7 +195,7 @@ public sealed class HostEndpointTests : IClassFixture<HostFactory>
     private async Task<FlashRequest> RequestAsync(string target)
     {
         string firmwarePath = Path.Combine(_factory.ContentRoot, "firmware.hex");
-        File.WriteAllBytes(firmwarePath, TestHex.Write((0x0800_0000u, Firmware)));
+        File.WriteAllText(firmwarePath, TestHex.Write(0x0800_0000, Firmware));
         ProbeView probe = (await _client.GetFromJsonAsync<ProbeView[]>("/api/online/probes"))!.Single();
         return new FlashRequest
         {

@@ -1,3 +1,4 @@
+using System.Text;
 using Alrero.Offline.Host.Core;
 using Alrero.Offline.Host.Usb;
 
@@ -11,7 +12,7 @@ public sealed class HostLibraryTests
     public void AlreroOtaImage_FromHex_SplitsEachTarget(uint address, int length, AlreroOtaTarget target)
     {
         byte[] data = Enumerable.Range(1, length).Select(value => (byte)value).ToArray();
-        AlreroOtaImage image = AlreroOtaImage.FromHex(TestHex.Write((address, data)));
+        AlreroOtaImage image = AlreroOtaImage.FromHex(Hex((address, data)));
 
         Assert.Equal((address, target), (image.Address, image.Target));
         if (target == AlreroOtaTarget.Bootloader)
@@ -29,18 +30,34 @@ public sealed class HostLibraryTests
     }
 
     [Theory]
-    [InlineData(0x0800_1000u, 64, 0u)] // neither region's start
-    [InlineData(0x0800_7FFCu, 8, 0x0800_0000u)] // bootloader past 0x08008000
-    [InlineData(0x0800_8000u, 68, 0x0800_9000u)] // application in two segments
-    [InlineData(0x0800_8000u, 67, 0u)] // application shorter than 36 bytes plus trailer
-    [InlineData(0x0800_8000u, AlreroOtaImage.AppCapacity + 33, 0u)] // application larger than its region
-    public void AlreroOtaImage_FromHex_RejectsAnImageOutsideItsRules(uint address, int length, uint secondAddress)
+    [InlineData(0x0800_1000u, 64, 0u, "起始地址")]
+    [InlineData(0x0800_7FFCu, 8, 0x0800_0000u, "BL HEX 超出")]
+    [InlineData(0x0800_8000u, 68, 0x0800_9000u, "单个连续数据段")]
+    [InlineData(0x0800_8000u, 67, 0u, "数据长度")] // shorter than 36 bytes plus trailer
+    [InlineData(0x0800_8000u, AlreroOtaImage.AppCapacity + 33, 0u, "数据长度")] // larger than its region
+    public void AlreroOtaImage_FromHex_RejectsAnImageOutsideItsRules(uint address, int length, uint secondAddress, string message)
     {
         var segments = new List<(uint, byte[])> { (address, new byte[length]) };
         if (secondAddress != 0)
             segments.Add((secondAddress, new byte[4]));
 
-        Assert.Throws<InvalidDataException>(() => AlreroOtaImage.FromHex(TestHex.Write(segments.ToArray())));
+        Assert.Contains(message, Assert.Throws<InvalidDataException>(() => AlreroOtaImage.FromHex(Hex(segments.ToArray()))).Message);
+    }
+
+    private const string EndRecord = ":00000001FF\n";
+
+    /// <summary>TestHex per segment and per 64 KiB block, with one end record.</summary>
+    private static byte[] Hex(params (uint Address, byte[] Data)[] segments)
+    {
+        var text = new StringBuilder();
+        foreach ((uint address, byte[] data) in segments)
+            for (int offset = 0, count; offset < data.Length; offset += count)
+            {
+                uint at = address + (uint)offset;
+                count = Math.Min(data.Length - offset, 0x10000 - (int)(at & 0xFFFF));
+                text.Append(TestHex.Write(at, data[offset..(offset + count)]).Replace(EndRecord, ""));
+            }
+        return Encoding.ASCII.GetBytes(text + EndRecord);
     }
 
     [Fact]
@@ -90,13 +107,18 @@ public sealed class AlreroTransportTests
         Assert.Equal(["TX", "RX"], log.Read().Entries.Select(entry => entry.Direction));
         Assert.Equal("A50102", log.Read().Entries[1].Hex);
 
-        using (Bench.Set("alrero-unplugged"))
+        StandIn.Bench(StandIn.AlreroUnplugged, present: true);
+        try
         {
             if (byTransfer)
                 await Assert.ThrowsAsync<IOException>(() => transport.ReadAsync(reply, 1000));
             else
                 Assert.False(await transport.CheckConnectionAsync());
+            Assert.False(transport.IsConnected);
         }
-        Assert.False(transport.IsConnected);
+        finally
+        {
+            StandIn.Bench(StandIn.AlreroUnplugged, present: false);
+        }
     }
 }
