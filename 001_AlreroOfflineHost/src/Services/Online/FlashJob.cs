@@ -25,16 +25,13 @@ public sealed record FlashJobSnapshot(
 /// board to answer, flashes it, waits until it stops answering and repeats until cancelled.
 /// Events: "state", "progress", "target", "result" and "error".
 /// </summary>
-public sealed class FlashJob : IProgress<FlashProgress>
+public sealed class FlashJob(FlashRequest request, string packPath, INetOcdService netOcd) : IProgress<FlashProgress>
 {
     private static readonly TimeSpan PollInterval = TimeSpan.FromMilliseconds(300);
     private static readonly TimeSpan StatusTimeout = TimeSpan.FromSeconds(5);
     private readonly object _sync = new();
     private readonly List<JobEvent> _events = [];
     private readonly CancellationTokenSource _cancellation = new();
-    private readonly FlashRequest _request;
-    private readonly string _packPath;
-    private readonly INetOcdService _netOcd;
     private readonly DateTimeOffset _startedAt = DateTimeOffset.UtcNow;
     private DateTimeOffset? _finishedAt;
     private string _status = "pending";
@@ -42,13 +39,6 @@ public sealed class FlashJob : IProgress<FlashProgress>
     private FlashResultView? _lastResult;
     private string? _error;
     private int _boardsFlashed;
-
-    public FlashJob(FlashRequest request, string packPath, INetOcdService netOcd)
-    {
-        _request = request;
-        _packPath = packPath;
-        _netOcd = netOcd;
-    }
 
     public string Id { get; } = Guid.NewGuid().ToString("N");
 
@@ -61,8 +51,8 @@ public sealed class FlashJob : IProgress<FlashProgress>
     {
         lock (_sync)
         {
-            return new FlashJobSnapshot(Id, _status, _request.Automatic, _request.Target, _request.FirmwareName,
-                _request.ProbeUid, _startedAt, _finishedAt, _lastProgress, _lastResult, _error, _boardsFlashed);
+            return new FlashJobSnapshot(Id, _status, request.Automatic, request.Target, request.FirmwareName,
+                request.ProbeUid, _startedAt, _finishedAt, _lastProgress, _lastResult, _error, _boardsFlashed);
         }
     }
 
@@ -80,7 +70,7 @@ public sealed class FlashJob : IProgress<FlashProgress>
     {
         try
         {
-            if (!_request.Automatic)
+            if (!request.Automatic)
             {
                 SetStatus("running");
                 await FlashBoardAsync();
@@ -118,7 +108,7 @@ public sealed class FlashJob : IProgress<FlashProgress>
 
     private async Task FlashBoardAsync()
     {
-        FlashResultView result = await _netOcd.FlashAsync(_request, _packPath, this, _cancellation.Token);
+        FlashResultView result = await netOcd.FlashAsync(request, packPath, this, _cancellation.Token);
         lock (_sync)
         {
             _lastResult = result;
@@ -136,7 +126,7 @@ public sealed class FlashJob : IProgress<FlashProgress>
             TargetStatusView? status = null;
             try
             {
-                status = await _netOcd.GetTargetStatusAsync(_request, _packPath, StatusTimeout, _cancellation.Token);
+                status = await netOcd.GetTargetStatusAsync(request, packPath, StatusTimeout, _cancellation.Token);
             }
             catch (Exception) when (!_cancellation.IsCancellationRequested)
             {
