@@ -52,6 +52,9 @@ public sealed class SystemFilePicker(FilePickerDirectoryStore store)
         string output = await process.StandardOutput.ReadToEndAsync(token);
         await process.WaitForExitAsync(token);
         string path = output.Trim();
+        // zenity exits with 1 when cancelled; any other failure means the dialog could not open.
+        if (process.ExitCode is not 0 and not 1)
+            throw new InvalidOperationException("无法打开文件选择对话框（退出码 " + process.ExitCode + "）。");
         if (process.ExitCode != 0 || path.Length == 0)
             return null;
         store.Write(Path.GetDirectoryName(path)!);
