@@ -112,7 +112,8 @@ public sealed class HostEndpointTests : IClassFixture<HostFactory>
     [Fact]
     public async Task FlashJob_ReportsItsResultOverTheEventStream_AndResumesAfterLastEventId()
     {
-        HttpResponseMessage created = await _client.PostAsJsonAsync("/api/online/jobs/flash", await RequestAsync("DEMO-M0A"));
+        FlashRequest request = await RequestAsync("DEMO-M0A") with { EraseMode = "chip", CompatibilityMode = true };
+        HttpResponseMessage created = await _client.PostAsJsonAsync("/api/online/jobs/flash", request);
         Assert.Equal(HttpStatusCode.Accepted, created.StatusCode);
         string id = (await created.Content.ReadFromJsonAsync<FlashJobSnapshot>())!.Id;
 

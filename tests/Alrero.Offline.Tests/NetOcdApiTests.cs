@@ -171,6 +171,19 @@ public sealed class NetOcdProbeCallTests
     }
 
     [Fact]
+    public async Task MemAp_writes_and_reads_bytes_and_halfwords_on_their_lanes()
+    {
+        await using var connection = await NetOcdTesting.ConnectAsync();
+        await connection.Memory.WriteAsync(0x2000_0300, 0, MemoryAccessWidth.Word);
+        await connection.Memory.WriteAsync(0x2000_0301, 0xAB, MemoryAccessWidth.Byte);
+        await connection.Memory.WriteAsync(0x2000_0302, 0xCDEF, MemoryAccessWidth.HalfWord);
+
+        Assert.Equal(0xCDEF_AB00u, await connection.Memory.ReadAsync(0x2000_0300, MemoryAccessWidth.Word));
+        Assert.Equal(0xABu, await connection.Memory.ReadAsync(0x2000_0301, MemoryAccessWidth.Byte));
+        Assert.Equal(0xCDEFu, await connection.Memory.ReadAsync(0x2000_0302, MemoryAccessWidth.HalfWord));
+    }
+
+    [Fact]
     public async Task CortexMCore_TestRamWordAsync_restores_the_word()
     {
         await using var connection = await NetOcdTesting.ConnectAsync();
