@@ -47,8 +47,16 @@ public sealed class SystemFilePicker(FilePickerDirectoryStore store)
         start.UseShellExecute = false;
         start.RedirectStandardOutput = true;
         start.StandardOutputEncoding = Encoding.UTF8;
-        using Process process = Process.Start(start)
-            ?? throw new InvalidOperationException("无法打开文件选择对话框。");
+        Process? started;
+        try
+        {
+            started = Process.Start(start);
+        }
+        catch (System.ComponentModel.Win32Exception ex)
+        {
+            throw new InvalidOperationException("无法打开文件选择对话框：" + start.FileName + " 无法启动。", ex);
+        }
+        using Process process = started ?? throw new InvalidOperationException("无法打开文件选择对话框。");
         string output = await process.StandardOutput.ReadToEndAsync(token);
         await process.WaitForExitAsync(token);
         string path = output.Trim();
