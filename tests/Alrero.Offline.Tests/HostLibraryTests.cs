@@ -44,21 +44,8 @@ public sealed class HostLibraryTests
         Assert.Contains(message, Assert.Throws<InvalidDataException>(() => AlreroOtaImage.FromHex(Hex(segments.ToArray()))).Message);
     }
 
-    private const string EndRecord = ":00000001FF\n";
-
-    /// <summary>TestHex per segment and per 64 KiB block, with one end record.</summary>
     private static byte[] Hex(params (uint Address, byte[] Data)[] segments)
-    {
-        var text = new StringBuilder();
-        foreach ((uint address, byte[] data) in segments)
-            for (int offset = 0, count; offset < data.Length; offset += count)
-            {
-                uint at = address + (uint)offset;
-                count = Math.Min(data.Length - offset, 0x10000 - (int)(at & 0xFFFF));
-                text.Append(TestHex.Write(at, data[offset..(offset + count)]).Replace(EndRecord, ""));
-            }
-        return Encoding.ASCII.GetBytes(text + EndRecord);
-    }
+        => Encoding.ASCII.GetBytes(TestHex.Write(segments));
 
     [Fact]
     public void UsbTrafficLog_DropsTheOldestEntriesAndCountsTheMissed()

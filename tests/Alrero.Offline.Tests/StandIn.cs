@@ -41,17 +41,32 @@ public static class StandIn
 }
 
 /// <summary>
-/// Writes Intel HEX text: an extended linear address record, 16-byte data records and the end
-/// record; the data must lie within one 64 KiB block.
+/// Writes Intel HEX text: 16-byte data records, an extended linear address record wherever the
+/// upper 16 address bits change, and the end record.
 /// </summary>
 public static class TestHex
 {
-    public static string Write(uint address, byte[] data)
+    public static string Write(uint address, byte[] data) => Write((address, data));
+
+    public static string Write(params (uint Address, byte[] Data)[] segments)
     {
         var text = new StringBuilder();
-        Record(text, 0x04, 0, [(byte)(address >> 24), (byte)(address >> 16)]);
-        for (var offset = 0; offset < data.Length; offset += 16)
-            Record(text, 0x00, (ushort)(address + offset), data.AsSpan(offset, Math.Min(16, data.Length - offset)));
+        uint? block = null;
+        foreach (var (address, data) in segments)
+        {
+            for (int offset = 0, count; offset < data.Length; offset += count)
+            {
+                var at = address + (uint)offset;
+                if (block != at >> 16)
+                {
+                    block = at >> 16;
+                    Record(text, 0x04, 0, [(byte)(at >> 24), (byte)(at >> 16)]);
+                }
+                // A record stops at the end of its 64 KiB block.
+                count = Math.Min(Math.Min(16, data.Length - offset), 0x10000 - (int)(at & 0xFFFF));
+                Record(text, 0x00, (ushort)at, data.AsSpan(offset, count));
+            }
+        }
         Record(text, 0x01, 0, []);
         return text.ToString();
     }
