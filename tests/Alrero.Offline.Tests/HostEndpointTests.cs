@@ -82,12 +82,30 @@ public sealed class HostEndpointTests : IClassFixture<HostFactory>
         Assert.Equal(message, (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("message").GetString());
     }
 
-    [Fact]
-    public async Task FilePicker_WhereNoDialogCanStart_IsNotImplemented()
+    [Theory]
+    [InlineData(null, false)] // no display: zenity would only fail, so it is not started
+    [InlineData(":0", true)] // a display, but no zenity on PATH
+    public async Task FilePicker_WhereNoDialogCanStart_IsNotImplemented(string? display, bool withoutZenity)
     {
-        // These machines have no zenity (nor any other platform dialog).
-        HttpResponseMessage response = await _client.PostAsync("/api/online/files/select", null);
-        Assert.Equal(HttpStatusCode.NotImplemented, response.StatusCode);
+        string[] names = ["DISPLAY", "WAYLAND_DISPLAY", "PATH"];
+        string?[] saved = names.Select(Environment.GetEnvironmentVariable).ToArray();
+        DirectoryInfo emptyPath = Directory.CreateTempSubdirectory("alrero-path-");
+        try
+        {
+            Environment.SetEnvironmentVariable("DISPLAY", display);
+            Environment.SetEnvironmentVariable("WAYLAND_DISPLAY", null);
+            if (withoutZenity)
+                Environment.SetEnvironmentVariable("PATH", emptyPath.FullName);
+            HttpResponseMessage response = await _client.PostAsync("/api/online/files/select", null);
+            Assert.Equal(HttpStatusCode.NotImplemented, response.StatusCode);
+            Assert.StartsWith("无法打开文件选择对话框", (await response.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("detail").GetString());
+        }
+        finally
+        {
+            for (int i = 0; i < names.Length; i++)
+                Environment.SetEnvironmentVariable(names[i], saved[i]);
+            emptyPath.Delete();
+        }
     }
 
     [Fact]

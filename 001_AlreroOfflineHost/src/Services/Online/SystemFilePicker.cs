@@ -5,8 +5,8 @@ namespace Alrero.Offline.Host.Services.Online;
 
 /// <summary>
 /// The platform's open-file dialog for *.hex, opened in the folder last used: the Windows Forms
-/// dialog through PowerShell on Windows, zenity on Linux. Elsewhere, or where the dialog cannot
-/// start, it throws.
+/// dialog through PowerShell on Windows, zenity on Linux. Elsewhere, where the dialog cannot
+/// start, or on Linux without a display (neither DISPLAY nor WAYLAND_DISPLAY set), it throws.
 /// </summary>
 public sealed class SystemFilePicker(FilePickerDirectoryStore store)
 {
@@ -32,6 +32,9 @@ public sealed class SystemFilePicker(FilePickerDirectoryStore store)
         }
         else if (OperatingSystem.IsLinux())
         {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"))
+                && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WAYLAND_DISPLAY")))
+                throw new InvalidOperationException("无法打开文件选择对话框：没有图形界面，请直接填写固件路径。");
             start = new ProcessStartInfo("zenity")
             {
                 ArgumentList = { "--file-selection", "--title=选择 HEX 固件", "--file-filter=HEX 文件 (*.hex) | *.hex *.HEX" },
