@@ -347,13 +347,14 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
     {
         EnsureConnected();
         await EnsurePacketSizeAsync(cancellationToken).ConfigureAwait(false);
-        // Allows 4 words per request with at least 27 bytes, 3 with 10 to 26, and 2 with 9. Below
-        // 9 it throws before the count is checked.
+        // Picks the largest chunk of 1 to 4 words whose reply (4 bytes plus 4 per word) fits
+        // PacketSize. Below 9 it throws before the count is checked.
         var maximumCount = PacketSize switch
         {
-            >= 11 + 4 * sizeof(uint) => 4,
-            >= 10 => 3,
-            >= 9 => 2,
+            >= 4 + 4 * sizeof(uint) => 4,
+            >= 4 + 3 * sizeof(uint) => 3,
+            >= 4 + 2 * sizeof(uint) => 2,
+            >= 9 => 1,
             _ => throw new CmsisDapException(
                 $"A DAP block read requires at least 9 bytes; probe supports {PacketSize}.")
         };
@@ -368,8 +369,8 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
             var chunk = Math.Min(remaining, maximumCount);
             var request = new byte[11];
             var requestLength = CmsisDapCodec.EncodeTransferBlockReadAp(request, address, (ushort)chunk);
-            // The reply holds a 7-byte header plus 4 bytes per word.
-            var response = new byte[7 + chunk * sizeof(uint)];
+            // The reply holds a 4-byte header plus 4 bytes per word.
+            var response = new byte[4 + chunk * sizeof(uint)];
             var responseLength = await _transport
                 .ExchangeAsync(request.AsMemory(0, requestLength), response, cancellationToken)
                 .ConfigureAwait(false);

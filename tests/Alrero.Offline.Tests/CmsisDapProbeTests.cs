@@ -66,6 +66,9 @@ public class CmsisDapProbeTests
 
     [Theory]
     [InlineData(64, 9, "4,4,1")]
+    [InlineData(20, 5, "4,1")] // the reply (4 + 4 per word) bounds each chunk
+    [InlineData(15, 3, "2,1")]
+    [InlineData(9, 2, "1,1")]
     [InlineData(8, 1, "")] // below 9 bytes a block read is refused
     public async Task ReadApBlockAsync_chunks_up_to_four_words(int reportedSize, int count, string chunks)
     {
