@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 
 namespace NetOcd.Probes.CmsisDap;
@@ -74,7 +73,7 @@ public sealed class FlashAlgorithmRunner
             // The breakpoint is written after the image so it lands at BreakpointAddress even if
             // the padded last word of the image reached it; ValidateLayout only guarantees it sits
             // at or past the image end.
-            await ((ITargetMemory)_memory).WriteAsync(
+            await _memory.WriteAsync(
                 layout.BreakpointAddress,
                 BkptInstruction,
                 MemoryAccessWidth.HalfWord,
@@ -259,7 +258,7 @@ public sealed class FlashAlgorithmRunner
         bool modificationAttempted = false;
         bool safeToResume = true;
         bool initialized = false;
-        // The 4UL and 4UL constants widen the sum to ulong, so a breakpoint near the top of the
+        // The two 4UL constants widen the sum to ulong, so a breakpoint near the top of the
         // address space cannot wrap to a small count; checked still throws if the word count
         // exceeds int.
         int protectedWordCount = checked((int)((layout.BreakpointAddress + 4UL - layout.LoadAddress) / 4UL));
@@ -282,7 +281,7 @@ public sealed class FlashAlgorithmRunner
                 layout.LoadAddress,
                 algorithmWords,
                 cancellationToken).ConfigureAwait(false);
-            await ((ITargetMemory)_memory).WriteAsync(
+            await _memory.WriteAsync(
                 layout.BreakpointAddress,
                 BkptInstruction,
                 MemoryAccessWidth.HalfWord,
@@ -512,7 +511,7 @@ public sealed class FlashAlgorithmRunner
                 layout.LoadAddress,
                 algorithmWords,
                 cancellationToken).ConfigureAwait(false);
-            await ((ITargetMemory)_memory).WriteAsync(
+            await _memory.WriteAsync(
                 layout.BreakpointAddress,
                 BkptInstruction,
                 MemoryAccessWidth.HalfWord,

@@ -47,7 +47,7 @@ internal static class FlashAlgorithmLoader
         uint Function(string name) => (Symbol(name).Value & ~1u) - code.LoadAddress;
 
         var device = Symbol("FlashDevice");
-        var deviceSection = (Section<uint>)device.PointedSection;
+        var deviceSection = device.PointedSection;
         var bytes = deviceSection.GetContents()[checked((int)(device.Value - deviceSection.LoadAddress))..];
         uint Word(int offset) => BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(offset));
         var sectors = new List<(uint Size, uint Offset)>();

@@ -26,8 +26,7 @@ public sealed record AlreroOtaImage(
     public static AlreroOtaImage FromHex(ReadOnlySpan<byte> hex)
     {
         var image = IntelHexImage.Parse(hex);
-        var start = image.StartAddress;
-        return start switch
+        return image.StartAddress switch
         {
             BootloaderAddress => ParsePlaintextBootloader(image),
             AppAddress => ParseEncryptedApplication(image),

@@ -8,7 +8,6 @@ namespace Alrero.Offline.Host.Usb;
 /// </summary>
 public sealed class LibUsbAlreroTransport(UsbTrafficLog? trafficLog = null) : IAlreroTransport, IAsyncDisposable
 {
-    private readonly UsbTrafficLog? trafficLog = trafficLog;
     private readonly SemaphoreSlim _ioLock = new(1, 1);
     private nint _context;
     private nint _handle;

@@ -21,9 +21,9 @@ public static class OnlineEndpoints
         services.AddSingleton<SystemFilePicker>();
         return services;
     }
-    public static void MapOnlineProgramming(this Microsoft.AspNetCore.Builder.WebApplication app)
+    public static void MapOnlineProgramming(this WebApplication app)
     {
-        app.MapGet("/online/", (Microsoft.AspNetCore.Http.HttpRequest request, IWebHostEnvironment environment) =>
+        app.MapGet("/online/", (HttpRequest request, IWebHostEnvironment environment) =>
         {
             // A request without the trailing slash is redirected, so relative asset paths in
             // index.html resolve under /online/.

@@ -1,6 +1,3 @@
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.Logging;
-
 namespace Alrero.Offline.Host.Services.Online;
 
 /// <summary>Bridges the existing Device Library to NetOCD's CMSIS-Pack loader.</summary>
