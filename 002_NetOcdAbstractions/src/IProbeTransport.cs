@@ -11,7 +11,7 @@ public interface IProbeTransport : IAsyncDisposable
     Task OpenAsync(CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// Returns an int count, presumably the bytes written into the response buffer.
+    /// Returns the number of bytes written into the response buffer.
     /// </summary>
     Task<int> ExchangeAsync(
         ReadOnlyMemory<byte> request,
