@@ -50,13 +50,13 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
         var vendor = await ReadInfoStringAsync(0x01, cancellationToken).ConfigureAwait(false);
         var product = await ReadInfoStringAsync(0x02, cancellationToken).ConfigureAwait(false);
         var serial = await ReadInfoStringAsync(0x03, cancellationToken).ConfigureAwait(false);
-        var firmware = await ReadInfoStringAsync(0x04, cancellationToken).ConfigureAwait(false);
-        var testDomains = await ReadInfoStringAsync(0x09, cancellationToken).ConfigureAwait(false);
+        var protocolVersion = await ReadInfoStringAsync(0x04, cancellationToken).ConfigureAwait(false);
+        var firmwareVersion = await ReadInfoStringAsync(0x09, cancellationToken).ConfigureAwait(false);
         var capabilityBits = (byte)await ReadInfoNumberAsync(0xF0, cancellationToken).ConfigureAwait(false);
-        var bulkQueueDepth = await ReadInfoNumberAsync(0xFE, cancellationToken).ConfigureAwait(false);
+        var packetCount = await ReadInfoNumberAsync(0xFE, cancellationToken).ConfigureAwait(false);
         var packetSize = await ReadInfoNumberAsync(0xFF, cancellationToken).ConfigureAwait(false);
         var parsed = new CmsisDapInfo(
-            vendor, product, serial, firmware, testDomains, capabilityBits, bulkQueueDepth, packetSize);
+            vendor, product, serial, protocolVersion, firmwareVersion, capabilityBits, packetCount, packetSize);
         UpdatePacketSize(parsed.PacketSize);
         return parsed;
     }

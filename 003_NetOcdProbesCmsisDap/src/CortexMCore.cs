@@ -198,9 +198,9 @@ public sealed class CortexMCore
             throw new CmsisDapException("Core register batch returned an unexpected status count.");
         for (var index = 0; index < values.Length; ++index)
         {
-            // Bit 16 here is the register-ready flag of the DHCSR value read right after that
-            // register's select write.
-            if ((values[index] & RegisterWrite) == 0)
+            // The DHCSR value read right after each register's select write must show the
+            // register-ready flag.
+            if ((values[index] & StatusRegisterReady) == 0)
                 throw new CmsisDapException($"Core register {registers[index].Register} did not become ready.");
         }
     }

@@ -100,11 +100,11 @@ public sealed class MemAp : IBlockTargetMemory, IBatchedTargetMemory
 
         // The AP class sits in IDR bits 16:13, and 0x08 marks a MEM-AP; any other class is
         // rejected before CSW is touched.
-        var class_ = (Id >> 13) & 0x0F;
-        if (class_ != 0x08)
+        var apClass = (Id >> 13) & 0x0F;
+        if (apClass != 0x08)
         {
             throw new CmsisDapException(
-                $"AP #{ApSelector} is not a MEM-AP (IDR=0x{Id:X8}, class=0x{class_:X}).");
+                $"AP #{ApSelector} is not a MEM-AP (IDR=0x{Id:X8}, class=0x{apClass:X}).");
         }
 
         var csw = await _debugPort.ReadApAsync(

@@ -42,8 +42,8 @@ public sealed class PackCatalog
 
         // Duplicate target names across different pack families would make automatic
         // selection ambiguous; require the user to disable or delete one source.
-        List<string> familyIds = matches.Select(pack => pack.DisplayName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-        if (familyIds.Count > 1)
+        List<string> familyNames = matches.Select(pack => pack.DisplayName).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        if (familyNames.Count > 1)
         {
             throw new InvalidOperationException(
                 "目标芯片 " + target + " 同时存在于多个 Pack：" + string.Join(", ", matches.Select(pack => pack.DisplayName)));
