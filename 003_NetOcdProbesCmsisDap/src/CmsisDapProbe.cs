@@ -505,7 +505,7 @@ public sealed class CmsisDapProbe : IDebugProbe, IAsyncDisposable
                 when (ex.Ack == CmsisDapTransferAck.Wait && attempt < maximumAttempts)
             {
                 await ExecuteStatusRequestAsync(
-                        new byte[] { (byte)CmsisDapCommand.WriteAbort, 0x00, 0x1E, 0x00, 0x00, 0x00 },
+                        new byte[] { (byte)CmsisDapCommand.WriteAbort, 0x00, (byte)DpAbortClearErrors, 0x00, 0x00, 0x00 },
                         CmsisDapCommand.WriteAbort, cancellationToken)
                     .ConfigureAwait(false);
             }
